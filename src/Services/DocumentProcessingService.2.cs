@@ -6,13 +6,14 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Picture = DocumentFormat.OpenXml.Wordprocessing.Picture;
 using SELVOTEC.Core.Models;
 
 namespace SELVOTEC.Core.Services
 {
     public partial class DocumentProcessingService : IDocumentProcessingService
     {
-        private static IEnumerable<PartContext> EnumerateTextParts(WordprocessingDocument document)
+        internal static IEnumerable<PartContext> EnumerateTextParts(WordprocessingDocument document)
         {
             var mainPart = document.MainDocumentPart;
             if (mainPart == null)

@@ -348,7 +348,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         var exactScored = images
             .Where(image => string.Equals(image.StoryType, operation.Position.StoryType, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(image.ContainerPath, operation.Position.ContainerPath, StringComparison.OrdinalIgnoreCase))
-            .Select(image => CreateImageRestoreCandidate(images, image, operation, imageBytesCache, processedRelations))
+            .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
             .OrderBy(item => 0)
             .ThenByDescending(item => item.ContentMatches)
             .ThenByDescending(item => item.LayoutMatches)
@@ -371,7 +371,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             return exactScored;
         }
         var ranked = images
-            .Select(image => CreateImageRestoreCandidate(images, image, operation, imageBytesCache, processedRelations))
+            .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
             .Where(candidate => candidate.Rank < 0)
             .OrderBy(item => 0)
             .ThenByDescending(item => item.ContentMatches)

@@ -36,7 +36,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             .OrderBy(candidate => candidate.ObjectIndexDistance)
             .ThenByDescending(candidate => candidate.ObjectTypeMatches)
             .ThenByDescending(candidate => candidate.PathSimilarity)
-            .ThenBy(candidate => candidate.Image.ProgramIndex)
+            .ThenBy(candidate => candidate.Image.ObjectIndex)
             .ThenBy(candidate => candidate.Image.PartUri, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
@@ -54,7 +54,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             candidate.ObjectIndexDistance == top.ObjectIndexDistance &&
             candidate.ObjectTypeMatches == top.ObjectTypeMatches &&
             candidate.PathSimilarity == top.PathSimilarity &&
-            candidate.Image.ProgramIndex == top.Image.ProgramIndex);
+            candidate.Image.ObjectIndex == top.Image.ObjectIndex);
         if (second != null)
         {
             throw new InvalidDataException(

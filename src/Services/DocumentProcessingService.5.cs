@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using SELVOTEC.Core.Exceptions;
-using SELVOTEC.Core.Interfaces;
 using SELVOTEC.Core.Models;
 using SELVOTEC.Core.Utilities;
 using DocumentFormat.OpenXml;
@@ -524,7 +522,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     /// Field codes, deleted text and hidden (vanish) runs are left out so that matches only see
     /// text the reader would see.
     /// </summary>
-    private static bool IsVisibleText(OpenXmlLeafTextElement text)
+    internal static bool IsVisibleText(OpenXmlLeafTextElement text)
     {
         if (text is W.FieldCode or W.DeletedText)
         {

@@ -1,4 +1,3 @@
-using SELVOTEC.Core.Interfaces;
 using SELVOTEC.Core.Models;
 using SELVOTEC.Core.Utilities;
 using DocumentFormat.OpenXml;
@@ -825,7 +824,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         public double TieBreaker { get; set; }
     }
 
-    private class PartContext
+    internal class PartContext
     {
         public OpenXmlPart? Part { get; set; }
 

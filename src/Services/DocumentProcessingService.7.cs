@@ -74,6 +74,21 @@ namespace SELVOTEC.Core.Services
             public int PathSimilarity { get; set; }
 
             public int ObjectIndexDistance { get; set; }
+
+            // Container kind, embedded program and embedded package all agree.
+            public bool SignatureMatches => ContainerKindMatches && EmbeddedProgramMatches && EmbeddedPackageMatches;
+
+            // Story and object type agree with the restore policy.
+            public bool PolicyMatches => StoryMatches && ObjectTypeCompatible;
+
+            // The container path matches exactly.
+            public bool RelationMatches => PathSimilarity == int.MaxValue;
+
+            // The object index is the recorded one.
+            public bool ObjectIndexMatches => ObjectIndexDistance == 0;
+
+            // Negative for an unprocessed image, nearer zero the nearer its object index; 0 once processed.
+            public int Rank => IsProcessed ? 0 : -1 - Math.Min(ObjectIndexDistance, int.MaxValue - 1);
         }
 
         /// <summary>

@@ -1,0 +1,55 @@
+namespace SELVOTEC.Core.Utilities;
+
+public static class PathUtility
+{
+    public static string GetRelativePath(string rootDirectory, string path)
+    {
+        return Path.GetRelativePath(rootDirectory, path);
+    }
+
+    /// <summary>
+    /// Checks a source and target folder pair: both given, the first existing, not the same
+    /// folder and neither inside the other. Returns one message per problem, none when the pair
+    /// is fine.
+    /// </summary>
+    public static IList<string> ValidateDirectoryPair(string firstLabel, string firstDirectory, string secondLabel, string secondDirectory)
+    {
+        var messages = new List<string>();
+        if (string.IsNullOrWhiteSpace(firstDirectory))
+        {
+            messages.Add(firstLabel + "不能为空。");
+        }
+        else if (!Directory.Exists(firstDirectory))
+        {
+            messages.Add(firstLabel + "不存在：" + firstDirectory);
+        }
+
+        if (string.IsNullOrWhiteSpace(secondDirectory))
+        {
+            messages.Add(secondLabel + "不能为空。");
+        }
+
+        if (messages.Count > 0)
+        {
+            return messages;
+        }
+
+        // A trailing separator keeps "C:\a" from counting as inside "C:\ab".
+        var first = Path.TrimEndingDirectorySeparator(Path.GetFullPath(firstDirectory)) + Path.DirectorySeparatorChar;
+        var second = Path.TrimEndingDirectorySeparator(Path.GetFullPath(secondDirectory)) + Path.DirectorySeparatorChar;
+        if (string.Equals(first, second, StringComparison.OrdinalIgnoreCase))
+        {
+            messages.Add(firstLabel + "与" + secondLabel + "不能是同一个文件夹。");
+        }
+        else if (second.StartsWith(first, StringComparison.OrdinalIgnoreCase))
+        {
+            messages.Add(secondLabel + "不能位于" + firstLabel + "之内。");
+        }
+        else if (first.StartsWith(second, StringComparison.OrdinalIgnoreCase))
+        {
+            messages.Add(firstLabel + "不能位于" + secondLabel + "之内。");
+        }
+
+        return messages;
+    }
+}
