@@ -34,9 +34,10 @@ public static class PathUtility
             return messages;
         }
 
-        // A trailing separator keeps "C:\a" from counting as inside "C:\ab".
-        var first = Path.TrimEndingDirectorySeparator(Path.GetFullPath(firstDirectory)) + Path.DirectorySeparatorChar;
-        var second = Path.TrimEndingDirectorySeparator(Path.GetFullPath(secondDirectory)) + Path.DirectorySeparatorChar;
+        // One trailing separator keeps "C:\a" from counting as inside "C:\ab", and a root such as
+        // "/" from becoming "//".
+        var first = Path.GetFullPath(firstDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var second = Path.GetFullPath(secondDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (string.Equals(first, second, StringComparison.OrdinalIgnoreCase))
         {
             messages.Add(firstLabel + "与" + secondLabel + "不能是同一个文件夹。");
