@@ -214,6 +214,43 @@ public class ReplaceRestoreTests
         Assert.False(Directory.Exists(Path.Combine(directory, "restored")));
     }
 
+    [Fact]
+    public void WordArtTextIsMaskedAndRestoredThroughAnOrdinaryBitmap()
+    {
+        var directory = TestDocuments.CreateTempDirectory();
+        var source = Path.Combine(directory, "art.docx");
+        using (var document = WordprocessingDocument.Create(source, WordprocessingDocumentType.Document))
+        {
+            var shape = new DocumentFormat.OpenXml.Vml.Shape(new DocumentFormat.OpenXml.Vml.TextPath { String = "张三公司" }) { Style = "width:100pt;height:20pt" };
+            document.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Picture(shape)))));
+        }
+
+        var rules = SampleRules();
+        var result = Replace(source, Path.Combine(directory, "out"), rules);
+
+        Assert.Equal("某某公司", WordArtText(result.OutputPath));
+        // The diff's bitmap is an ordinary 24-bit image; one that carries no diff is refused.
+        using (var bitmap = new Bitmap(result.BmpPath))
+        {
+            Assert.Equal(System.Drawing.Imaging.PixelFormat.Format24bppRgb, bitmap.PixelFormat);
+        }
+
+        using (var plain = new Bitmap(8, 8, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+        {
+            plain.Save(Path.Combine(directory, "plain.bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+        }
+
+        Assert.Throws<InvalidDataException>(() => new DiffSerializationService(new BmpDiffCodec()).Load(Path.Combine(directory, "plain.bmp")));
+        var restored = _service.Restore(new RestoreFileRequest
+        {
+            ReplacedPath = result.OutputPath,
+            DiffPath = result.BmpPath,
+            OutputPath = Path.Combine(directory, "restored", "art.docx"),
+            CurrentRuleFilePath = SaveRules(directory, rules)
+        }, null, CancellationToken.None);
+        Assert.Equal("张三公司", WordArtText(restored.OutputPath));
+    }
+
     private FileProcessResult Replace(string source, string outputDirectory, RuleFile? rules, bool images = false, int? seed = null, bool encrypt = false, IProgress<FileProcessProgress>? progress = null)
     {
         var name = Path.GetFileNameWithoutExtension(source);
@@ -334,6 +371,12 @@ public class ReplaceRestoreTests
             stream.CopyTo(memory);
             return memory.ToArray();
         }).ToList();
+    }
+
+    private static string WordArtText(string path)
+    {
+        using var document = WordprocessingDocument.Open(path, false);
+        return document.MainDocumentPart!.Document.Descendants<DocumentFormat.OpenXml.Vml.TextPath>().Single().String!.Value!;
     }
 
     private sealed class ProgressRecorder : IProgress<FileProcessProgress>
