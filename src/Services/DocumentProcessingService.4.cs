@@ -20,8 +20,8 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         IDictionary<string, string> imageBytesCache,
         ISet<string> processedRelations)
     {
-        // ContentMatches is part of this filter, so an image whose bytes differ from the
-        // operation's new image data is dropped here whenever that data is present.
+        // ContentMatches is left out of this filter: the candidate is picked by structure, so an
+        // image whose bytes differ from the operation's new image data still qualifies.
         var candidates = images
             .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
             .Where(candidate =>
@@ -31,8 +31,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
                 candidate.EmbeddedProgramMatches &&
                 candidate.EmbeddedPackageMatches &&
                 candidate.ObjectTypeCompatible &&
-                candidate.LayoutMatches &&
-                candidate.ContentMatches)
+                candidate.LayoutMatches)
             .OrderBy(candidate => candidate.ObjectIndexDistance)
             .ThenByDescending(candidate => candidate.ObjectTypeMatches)
             .ThenByDescending(candidate => candidate.PathSimilarity)

@@ -384,6 +384,13 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         TextLeaf? previousLeaf = null;
         foreach (var descendant in target.ParagraphElement.Descendants())
         {
+            // Text of a nested paragraph, as in a text box, belongs to that paragraph's own target.
+            var owner = descendant.Ancestors<W.Paragraph>().FirstOrDefault();
+            if (owner is not null && !ReferenceEquals(owner, target.ParagraphElement))
+            {
+                continue;
+            }
+
             if (descendant is OpenXmlLeafTextElement textElement)
             {
                 if (IsSupportedTextLeaf(textElement) && IsVisibleText(textElement))
@@ -687,9 +694,8 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             return "tableCell";
         }
 
-        // This is tested on the whole paragraph, so any hyperlink in it marks every match as
-        // "hyperlinkDisplay", even matches outside the link.
-        if (target.ParagraphElement.Descendants<Hyperlink>().Any())
+        // Only a match whose text lies in a hyperlink is reported as "hyperlinkDisplay".
+        if (leaves.Any(item => item.TextElement?.Ancestors<Hyperlink>().Any() == true))
         {
             return "hyperlinkDisplay";
         }
@@ -745,8 +751,20 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             return true;
         }
 
-        // A run counts as field result text if some earlier sibling run holds a "separate" field
-        // character. This looks only at siblings and does not check for a closing end marker.
-        return run.ElementsBefore().OfType<W.Run>().Any(item => item.Descendants<FieldChar>().Any(field => field.FieldCharType is not null && field.FieldCharType.Value == FieldCharValues.Separate));
+        // Walking back over the field characters of earlier sibling runs, each "end" closes one
+        // field until its "begin"; a "separate" of a field that is still open marks the run as
+        // field result text.
+        var closedFields = 0;
+        foreach (var fieldType in run.ElementsBefore().OfType<W.Run>().SelectMany(item => item.Descendants<FieldChar>()).Select(field => field.FieldCharType?.Value).Reverse())
+        {
+            if (fieldType == FieldCharValues.Separate && closedFields == 0)
+            {
+                return true;
+            }
+
+            closedFields += fieldType == FieldCharValues.End ? 1 : fieldType == FieldCharValues.Begin && closedFields > 0 ? -1 : 0;
+        }
+
+        return false;
     }
 }

@@ -22,12 +22,18 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     {
         // The affected leaves are collected before any text changes, so the overlap tests use the
         // positions the paragraph had on entry. Only leaves that actually overlap [globalStart,
-        // globalEnd) are included, so a zero-length range at a leaf edge selects no leaf.
+        // globalEnd) are included; a zero-length range at a leaf edge overlaps none, so it takes
+        // the first leaf that starts or ends there.
         var globalEnd = globalStart + length;
         var affected = state.Leaves
             .Where(item => item.GlobalStart < globalEnd && globalStart < item.GlobalEnd)
             .OrderBy(item => item.GlobalStart)
             .ToList();
+        if (affected.Count == 0 && length == 0)
+        {
+            affected.AddRange(state.Leaves.Where(item => item.GlobalStart <= globalStart && globalStart <= item.GlobalEnd).Take(1));
+        }
+
         var remainingReplacement = replacement ?? string.Empty;
         // The replacement is spread across the affected leaves in document order. Every leaf
         // except the last receives at most as many characters as it loses. For example, removing
@@ -103,8 +109,8 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         if (runFonts == null)
         {
             runFonts = new RunFonts();
-            // RunFonts is prepended because it comes first in the run properties sequence.
-            runProperties.PrependChild(runFonts);
+            // The typed setter puts RunFonts in schema order, after a character style reference.
+            runProperties.RunFonts = runFonts;
         }
 
         var hasCjk = ContainsCjkCharacter(text);

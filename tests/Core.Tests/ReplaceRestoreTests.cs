@@ -251,6 +251,36 @@ public class ReplaceRestoreTests
         Assert.Equal("张三公司", WordArtText(restored.OutputPath));
     }
 
+    [Fact]
+    public void TextBoxTextIsMaskedOnceAsItsOwnParagraphAndRestored()
+    {
+        var directory = TestDocuments.CreateTempDirectory();
+        var source = Path.Combine(directory, "box.docx");
+        using (var document = WordprocessingDocument.Create(source, WordprocessingDocumentType.Document))
+        {
+            var textBox = new DocumentFormat.OpenXml.Vml.TextBox(new TextBoxContent(TestDocuments.Paragraph("Secret")));
+            document.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(
+                new Run(new Text("客户")),
+                new Run(new Picture(new DocumentFormat.OpenXml.Vml.Shape(textBox) { Style = "width:100pt;height:20pt" })))));
+        }
+
+        var rules = new RuleFile();
+        rules.Rules.Add(new RuleDefinition { Id = "1", Name = "upper", SearchText = "secret", ReplacementText = "SECRET" });
+        var result = Replace(source, Path.Combine(directory, "out"), rules);
+
+        Assert.Equal(1, result.TextOperationCount);
+        var operation = new DiffSerializationService(new BmpDiffCodec()).Load(result.DiffPath).Document.Payload.Operations.Single(item => item.Type == "text");
+        Assert.Equal("textbox", operation.ObjectType);
+        var restored = _service.Restore(new RestoreFileRequest
+        {
+            ReplacedPath = result.OutputPath,
+            DiffPath = result.DiffPath,
+            OutputPath = Path.Combine(directory, "restored", "box.docx"),
+            CurrentRuleFilePath = SaveRules(directory, rules)
+        }, null, CancellationToken.None);
+        Assert.Equal(TestDocuments.ReadAllText(source), TestDocuments.ReadAllText(restored.OutputPath));
+    }
+
     private FileProcessResult Replace(string source, string outputDirectory, RuleFile? rules, bool images = false, int? seed = null, bool encrypt = false, IProgress<FileProcessProgress>? progress = null)
     {
         var name = Path.GetFileNameWithoutExtension(source);
@@ -295,7 +325,7 @@ public class ReplaceRestoreTests
         using var document = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
         var main = document.AddMainDocumentPart();
         var body = new Body(
-            new Paragraph(new Run(new Text("客户张")), new Run(new RunProperties(new Bold()), new Text("三的合同"))),
+            new Paragraph(new Run(new Text("客户张")), new Run(new RunProperties(new RunStyle { Val = "Strong" }, new Bold()), new Text("三的合同"))),
             TestDocuments.Paragraph("Secret secret"),
             TestDocuments.Paragraph("cat concat"),
             TestDocuments.Paragraph("mail bob@example.com"),
