@@ -82,7 +82,7 @@ namespace SELVOTEC.Core.Services
             public bool PolicyMatches => StoryMatches && ObjectTypeCompatible;
 
             // The container path matches exactly.
-            public bool RelationMatches => PathSimilarity == int.MaxValue;
+            public bool ContainerPathMatches => PathSimilarity == int.MaxValue;
 
             // The object index is the recorded one.
             public bool ObjectIndexMatches => ObjectIndexDistance == 0;

@@ -17,13 +17,13 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     private static ImageRestoreCandidate ResolveStructuralImageRestoreTarget(
         IList<ImageContext> images,
         DiffOperation operation,
-        IDictionary<string, string> imageBytesCache,
+        IDictionary<string, string> imageBase64Cache,
         ISet<string> processedRelations)
     {
         // ContentMatches is left out of this filter: the candidate is picked by structure, so an
         // image whose bytes differ from the operation's new image data still qualifies.
         var candidates = images
-            .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
+            .Select(image => BuildImageRestoreCandidate(image, operation, imageBase64Cache, processedRelations))
             .Where(candidate =>
                 !candidate.IsProcessed &&
                 candidate.StoryMatches &&
@@ -144,7 +144,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     private static ImageRestoreCandidate BuildImageRestoreCandidate(
         ImageContext image,
         DiffOperation operation,
-        IDictionary<string, string> imageBytesCache,
+        IDictionary<string, string> imageBase64Cache,
         ISet<string> processedRelations)
     {
         var expectedStoryType = operation.Position?.StoryType;
@@ -189,13 +189,13 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             ObjectTypeCompatible = objectTypeCompatible,
             LayoutMatches = expectedLayout == null || IsLayoutEquivalent(image.Layout, expectedLayout, treatAsVmlLike),
             ContentMatches = string.IsNullOrWhiteSpace(expectedData) ||
-                string.Equals(GetImageDataBase64(image, imageBytesCache), expectedData, StringComparison.Ordinal),
+                string.Equals(GetImageDataBase64(image, imageBase64Cache), expectedData, StringComparison.Ordinal),
             PathSimilarity = ComputeContainerPathSimilarity(image.ContainerPath, expectedPath),
             ObjectIndexDistance = ComputeObjectIndexDistance(image.ObjectIndex, expectedObjectIndex)
         };
     }
 
-    private static string GetImageDataBase64(ImageContext image, IDictionary<string, string> imageBytesCache)
+    private static string GetImageDataBase64(ImageContext image, IDictionary<string, string> imageBase64Cache)
     {
         if (image == null)
         {
@@ -208,10 +208,10 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         var cacheKey = image.RelationKey ?? image.ContainerPath ?? image.PartUri ?? Guid.NewGuid().ToString("N");
         // The cache holds base64 strings rather than raw bytes, because the result is compared
         // directly against the operation's base64 data.
-        if (!imageBytesCache.TryGetValue(cacheKey, out var data))
+        if (!imageBase64Cache.TryGetValue(cacheKey, out var data))
         {
             data = Convert.ToBase64String(ReadImageBytes(image.ImagePart));
-            imageBytesCache[cacheKey] = data;
+            imageBase64Cache[cacheKey] = data;
         }
 
         return data;

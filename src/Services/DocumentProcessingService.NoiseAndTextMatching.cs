@@ -30,8 +30,8 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         // The tolerance is 2% of the larger length, but never less than 19050 EMU. For example,
         // 1,000,000 vs 1,015,000 differ by 15,000, which is within max(19050, 20000).
         var relativeTolerance = (long)Math.Ceiling(Math.Max(current, expected) * 0.02);
-        var fixedTolerance = Math.Max(19050L, relativeTolerance);
-        return difference <= fixedTolerance;
+        var tolerance = Math.Max(19050L, relativeTolerance);
+        return difference <= tolerance;
     }
 
     private static void SaveTouchedRoots(
@@ -166,13 +166,13 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         for (var index = 0; index < cell.Quota; index++)
         {
             var swapIndex = index + random.Next(cell.Area - index);
-            var value = indices[swapIndex];
+            var pixelIndex = indices[swapIndex];
             indices[swapIndex] = indices[index];
-            indices[index] = value;
+            indices[index] = pixelIndex;
             // Turns the linear index into a row-major position inside the cell. In a cell 10 wide,
             // index 23 is x+3, y+2.
-            var absoluteX = cell.X + (value % cell.Width);
-            var absoluteY = cell.Y + (value / cell.Width);
+            var absoluteX = cell.X + (pixelIndex % cell.Width);
+            var absoluteY = cell.Y + (pixelIndex / cell.Width);
             var source = bitmap.GetPixel(absoluteX, absoluteY);
             bitmap.SetPixel(absoluteX, absoluteY, CreateNoiseColor(source, random));
         }

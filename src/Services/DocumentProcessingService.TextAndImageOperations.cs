@@ -129,7 +129,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             ParagraphTarget? target = null;
             ParagraphState? state = null;
             TextRange? range = null;
-            string? resolvedMatchMode = null;
+            string? actualWritten = null;
             ParagraphState? exactState = null;
             if (targetLookup.TryGetValue(exactKey, out var exactTarget))
             {
@@ -137,7 +137,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
                 // The exact paragraph is used only if the recorded range resolves in it and it
                 // passes the trust check. Otherwise the search falls back to the other paragraphs
                 // in the same container scope.
-                if (TryResolveOperationInParagraph(exactState, operation, out range, out resolvedMatchMode) && ShouldTrustExactRestoreCandidate(operation, exactState, range))
+                if (TryResolveOperationInParagraph(exactState, operation, out range, out actualWritten) && ShouldTrustExactRestoreCandidate(operation, exactState, range))
                 {
                     target = exactTarget;
                     state = exactState;
@@ -145,7 +145,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             }
             if (target == null || state == null)
             {
-                if (!TryResolveRestoreTargetFallback(targetsByScope, scopeKey, operation, out target, out state, out range, out resolvedMatchMode, out var hasMultipleCandidates))
+                if (!TryResolveRestoreTargetFallback(targetsByScope, scopeKey, operation, out target, out state, out range, out actualWritten, out var hasMultipleCandidates))
                 {
                     // When more than one fallback paragraph qualifies, restore stops instead of
                     // guessing which one to use.
@@ -289,7 +289,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     private static void RestoreImages(WordprocessingDocument document, DiffPayload payload, CancellationToken cancellationToken)
     {
         var images = EnumerateImageParts(document).ToList();
-        var imageBytesCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var imageBase64Cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var processedRelations = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Image operations are undone newest first, the same order as text restore.
         foreach (var operation in payload.Operations.Where(item => string.Equals(item.Type, "image", StringComparison.Ordinal)).Reverse().ToList())
@@ -300,12 +300,12 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             {
                 throw new InvalidDataException("图像恢复缺少位置。");
             }
-            var candidates = ResolveImageRestoreTarget(images, operation, imageBytesCache, processedRelations);
-            if (candidates == null || candidates.Image == null)
+            var candidate = ResolveImageRestoreTarget(images, operation, imageBase64Cache, processedRelations);
+            if (candidate == null || candidate.Image == null)
             {
                 throw new InvalidDataException("未找到可恢复的图像容器。 " + BuildImageRestoreContext(operation, null, images.Count));
             }
-            var image = candidates.Image;
+            var image = candidate.Image;
             // An image part shared by several operations is written back only once. Later
             // operations that resolve to the same relation are skipped.
             if (processedRelations.Contains(image.RelationKey))
@@ -313,15 +313,15 @@ public partial class DocumentProcessingService : IDocumentProcessingService
                 continue;
             }
             // A recorded layout must match the candidate's layout, or restore refuses to write.
-            if (operation.Layout != null && !candidates.LayoutMatches)
+            if (operation.Layout != null && !candidate.LayoutMatches)
             {
-                throw new InvalidDataException("图像恢复失败：当前图像布局与记录不匹配。 " + BuildImageRestoreContext(operation, candidates, images.Count));
+                throw new InvalidDataException("图像恢复失败：当前图像布局与记录不匹配。 " + BuildImageRestoreContext(operation, candidate, images.Count));
             }
             // Unless the candidate came from the structural fallback, the part must still hold
             // exactly the noisy bytes that were written, compared as base64 strings.
-            if (operation.NewImage != null && !candidates.SkipContentVerification && !string.Equals(GetImageDataBase64(image, imageBytesCache), operation.NewImage.Data, StringComparison.Ordinal))
+            if (operation.NewImage != null && !candidate.SkipContentVerification && !string.Equals(GetImageDataBase64(image, imageBase64Cache), operation.NewImage.Data, StringComparison.Ordinal))
             {
-                throw new InvalidDataException("图像恢复失败：当前图像内容与记录不匹配。 " + BuildImageRestoreContext(operation, candidates, images.Count));
+                throw new InvalidDataException("图像恢复失败：当前图像内容与记录不匹配。 " + BuildImageRestoreContext(operation, candidate, images.Count));
             }
             // A non-bitmap image is restored from its clean rasterized copy, not from the original
             // source bytes, so the part keeps the raster format it was given.
@@ -337,24 +337,24 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         }
     }
 
-    private static ImageRestoreCandidate? ResolveImageRestoreTarget(IList<ImageContext> images, DiffOperation operation, IDictionary<string, string> imageBytesCache, ISet<string> processedRelations)
+    private static ImageRestoreCandidate? ResolveImageRestoreTarget(IList<ImageContext> images, DiffOperation operation, IDictionary<string, string> imageBase64Cache, ISet<string> processedRelations)
     {
         if (images == null || images.Count == 0 || operation == null || operation.Position == null)
         {
             return null;
         }
         // Candidates that share story type and container path are scored first, with content match
-        // ranked above layout, signature, policy, relation and object index.
+        // ranked above layout, signature, policy, container path and object index.
         var exactScored = images
             .Where(image => string.Equals(image.StoryType, operation.Position.StoryType, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(image.ContainerPath, operation.Position.ContainerPath, StringComparison.OrdinalIgnoreCase))
-            .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
+            .Select(image => BuildImageRestoreCandidate(image, operation, imageBase64Cache, processedRelations))
             .OrderBy(item => 0)
             .ThenByDescending(item => item.ContentMatches)
             .ThenByDescending(item => item.LayoutMatches)
             .ThenByDescending(item => item.SignatureMatches)
             .ThenByDescending(item => item.PolicyMatches)
-            .ThenByDescending(item => item.RelationMatches)
+            .ThenByDescending(item => item.ContainerPathMatches)
             .ThenByDescending(item => item.ObjectIndexMatches)
             .FirstOrDefault();
         // An exact-container candidate whose content matches is accepted without any further
@@ -371,7 +371,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             return exactScored;
         }
         var ranked = images
-            .Select(image => BuildImageRestoreCandidate(image, operation, imageBytesCache, processedRelations))
+            .Select(image => BuildImageRestoreCandidate(image, operation, imageBase64Cache, processedRelations))
             .Where(candidate => candidate.Rank < 0)
             .OrderBy(item => 0)
             .ThenByDescending(item => item.ContentMatches)
@@ -386,7 +386,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         // finds nothing, the exact-container candidate is returned, which may be null.
         if (ranked.Count == 0)
         {
-            return ResolveStructuralImageRestoreTarget(images, operation, imageBytesCache, processedRelations) ?? exactScored;
+            return ResolveStructuralImageRestoreTarget(images, operation, imageBase64Cache, processedRelations) ?? exactScored;
         }
         var top = ranked[0];
         // If a second candidate ties with the top one on every scored field, there is no unique
