@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace SELVOTEC.Core.Models;
 
 public enum RuleValidationSeverity

@@ -1,10 +1,5 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
 using SELVOTEC.Core.Models;
-using SELVOTEC.Core.Utilities;
-using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace SELVOTEC.Core.Services
 {

@@ -359,7 +359,6 @@ public partial class DocumentProcessingService : IDocumentProcessingService
                 // Each step is indexed among same-named siblings only. For example, the third tc
                 // in a row gives tc[2].
                 index = parent.ChildElements
-                    .OfType<OpenXmlElement>()
                     .Where(item => string.Equals(item.LocalName, element.LocalName, StringComparison.OrdinalIgnoreCase))
                     .TakeWhile(item => !ReferenceEquals(item, element))
                     .Count();

@@ -1,11 +1,7 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
-using System.Text.Json;
 using SELVOTEC.Core.Models;
-using SELVOTEC.Core.Services;
 using SELVOTEC.Core.Utilities;
-using M = DocumentFormat.OpenXml.Math;
 #nullable enable
 namespace SELVOTEC.Core.Services;
 public partial class DocumentProcessingService : IDocumentProcessingService
@@ -349,8 +345,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             .Where(image => string.Equals(image.StoryType, operation.Position.StoryType, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(image.ContainerPath, operation.Position.ContainerPath, StringComparison.OrdinalIgnoreCase))
             .Select(image => BuildImageRestoreCandidate(image, operation, imageBase64Cache, processedRelations))
-            .OrderBy(item => 0)
-            .ThenByDescending(item => item.ContentMatches)
+            .OrderByDescending(item => item.ContentMatches)
             .ThenByDescending(item => item.LayoutMatches)
             .ThenByDescending(item => item.SignatureMatches)
             .ThenByDescending(item => item.PolicyMatches)
@@ -373,8 +368,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         var ranked = images
             .Select(image => BuildImageRestoreCandidate(image, operation, imageBase64Cache, processedRelations))
             .Where(candidate => candidate.Rank < 0)
-            .OrderBy(item => 0)
-            .ThenByDescending(item => item.ContentMatches)
+            .OrderByDescending(item => item.ContentMatches)
             .ThenByDescending(item => item.LayoutMatches)
             .ThenByDescending(item => item.SignatureMatches)
             .ThenByDescending(item => item.PolicyMatches)
@@ -391,12 +385,12 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         var top = ranked[0];
         // If a second candidate ties with the top one on every scored field, there is no unique
         // target and restore fails.
-        if (ranked.Where(item => !ReferenceEquals(item, top)
+        if (ranked.Any(item => !ReferenceEquals(item, top)
             && item.ContentMatches == top.ContentMatches
             && item.LayoutMatches == top.LayoutMatches
             && item.SignatureMatches == top.SignatureMatches
             && item.PolicyMatches == top.PolicyMatches
-            && item.Rank == top.Rank).FirstOrDefault() != null)
+            && item.Rank == top.Rank))
         {
             throw new InvalidDataException("图像恢复失败：存在多个等价候选图像，无法唯一定位。 " + BuildImageRestoreContext(operation, top, images.Count));
         }

@@ -8,7 +8,6 @@ using SELVOTEC.Core.Models;
 using SELVOTEC.Core.Utilities;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace SELVOTEC.Core.Services;
 
@@ -29,14 +28,14 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     private readonly IFontValidationService _fontValidationService;
 
     public DocumentProcessingService(DiffSerializationService diffSerializationService)
-        : this(diffSerializationService, new OfficeDocConversionService(null), null, new SELVOTEC.Core.Services.FontValidationService())
+        : this(diffSerializationService, new OfficeDocConversionService(null), null, new FontValidationService())
     {
     }
 
     public DocumentProcessingService(
         DiffSerializationService diffSerializationService,
         IDocConversionService docConversionService)
-        : this(diffSerializationService, docConversionService, docConversionService as IDocumentFieldUpdateService, new SELVOTEC.Core.Services.FontValidationService())
+        : this(diffSerializationService, docConversionService, docConversionService as IDocumentFieldUpdateService, new FontValidationService())
     {
     }
 
@@ -44,7 +43,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
         DiffSerializationService diffSerializationService,
         IDocConversionService docConversionService,
         IDocumentFieldUpdateService? documentFieldUpdateService)
-        : this(diffSerializationService, docConversionService, documentFieldUpdateService, new SELVOTEC.Core.Services.FontValidationService())
+        : this(diffSerializationService, docConversionService, documentFieldUpdateService, new FontValidationService())
     {
     }
 
@@ -67,7 +66,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     public FileProcessResult Replace(
         ReplaceFileRequest request,
         IProgress<FileProcessProgress>? progress,
-        System.Threading.CancellationToken cancellationToken)
+        CancellationToken cancellationToken)
     {
         if (request == null)
         {
@@ -193,7 +192,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     public FileProcessResult Restore(
         RestoreFileRequest request,
         IProgress<FileProcessProgress>? progress,
-        System.Threading.CancellationToken cancellationToken)
+        CancellationToken cancellationToken)
     {
         if (request == null)
         {
@@ -416,7 +415,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
             // There is no sleep after the final attempt, since only the exception follows.
             if (attempt < WorkingDocumentOpenRetryCount)
             {
-                System.Threading.Thread.Sleep(WorkingDocumentOpenRetryDelayMilliseconds * attempt);
+                Thread.Sleep(WorkingDocumentOpenRetryDelayMilliseconds * attempt);
             }
         }
 
@@ -658,7 +657,7 @@ public partial class DocumentProcessingService : IDocumentProcessingService
     /// <summary>
     /// The version defaults to "1.0" when there is no rule file or no version is recorded.
     /// </summary>
-    private static DiffRuleFileInfo BuildRuleFileInfo(string ruleFilePath, RuleFile ruleFile, System.Collections.Generic.IList<RuleDefinition> effectiveRules)
+    private static DiffRuleFileInfo BuildRuleFileInfo(string ruleFilePath, RuleFile ruleFile, IList<RuleDefinition> effectiveRules)
     {
         var fileName = string.IsNullOrWhiteSpace(ruleFilePath) ? "unsaved.rule" : Path.GetFileName(ruleFilePath);
         string fingerprint;
